@@ -1,0 +1,9 @@
+namespace NorvaVio.Server
+{
+    public enum ConnectionType
+    {
+        Unknown,
+        Close,
+        KeepAlive
+    }
+}

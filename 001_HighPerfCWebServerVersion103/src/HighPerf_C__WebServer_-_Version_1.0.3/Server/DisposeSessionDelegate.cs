@@ -1,0 +1,4 @@
+namespace NorvaVio.Server
+{
+    public delegate void DisposeSessionDelegate(Session sessionToDispose);
+}

@@ -1,0 +1,9 @@
+namespace NorvaVio.Server
+{
+    public enum ParameterSource
+    {
+        Url,
+        Content,
+        Cookie
+    }
+}

@@ -1,0 +1,9 @@
+namespace NorvaVio.Server
+{
+    public enum SocketState
+    {
+        Receiving,
+        Sending,
+        Idle,
+    }
+}

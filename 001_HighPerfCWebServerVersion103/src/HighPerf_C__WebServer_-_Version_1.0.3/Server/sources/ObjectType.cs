@@ -1,0 +1,9 @@
+namespace NorvaVio.Server.Sources
+{
+    public enum ObjectType
+    {
+        NotFound,
+        File,
+        Folder,
+    }
+}
