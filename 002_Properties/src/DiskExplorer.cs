@@ -35,7 +35,7 @@ namespace SystemBrowser
             if (!((Login.User)userSession.GetValue("user")).diskExplorerAllowed)
             {
                 source = FileSource.Get("../pages/accessnotpermitted.html");
-                return ObjectType.FILE;
+                return ObjectType.File;
             }
 
             string path = "";
@@ -183,7 +183,7 @@ namespace SystemBrowser
             }
 
             source = page;
-            return ObjectType.FILE;
+            return ObjectType.File;
         }
 
         public static ObjectType GetFile(string subPath, HttpRequest request, object userData, out Source source)
@@ -205,7 +205,7 @@ namespace SystemBrowser
             if (!((Login.User)session.GetValue("user")).diskExplorerAllowed)
             {
                 source = FileSource.Get("../pages/accessnotpermitted.html");
-                return ObjectType.FILE;
+                return ObjectType.File;
             }
 
             string filePath = "";
@@ -221,10 +221,10 @@ namespace SystemBrowser
             if (File.Exists(filePath))
             {
                 source = FileSource.Get(filePath);
-                return ObjectType.FILE;
+                return ObjectType.File;
             }
 
-            return ObjectType.ERROR;
+            return ObjectType.NotFound;
         }
         #endregion
 
@@ -235,7 +235,7 @@ namespace SystemBrowser
             if (extension == null)
             {
                 source = null;
-                return ObjectType.ERROR;
+                return ObjectType.NotFound;
             }
 
             string extensionString = extension.ToString();
@@ -243,14 +243,14 @@ namespace SystemBrowser
             if (extensionString == "up:::")
             {
                 source = FileSource.Get("../pages/sec/up.jpg");
-                return ObjectType.FILE;
+                return ObjectType.File;
             }
 
             if (extensionString.StartsWith("exe:::") || extensionString.StartsWith("folder:::") || extensionString.StartsWith("none:::"))
             {
                 // Windows 32: 256 = Bit 8, 1 = Bit 0
-                source = new StreamSource(GetIconDataStream(extensionString.Substring(extensionString.IndexOf(":::") + 3), 256 + 1), ContentType.FromType(ContentType.Type.JPEG), true);
-                return ObjectType.FILE;
+                source = new StreamSource(GetIconDataStream(extensionString.Substring(extensionString.IndexOf(":::") + 3), 256 + 1), ContentType.FromType(ContentType.Type.Jpeg), true);
+                return ObjectType.File;
             }
 
             // Search in preapred icons
@@ -258,13 +258,13 @@ namespace SystemBrowser
             {
                 if (icon.extension == extensionString)
                 {
-                    source = new StreamSource(icon.jpgDataStream, ContentType.FromType(ContentType.Type.JPEG), false);
-                    return ObjectType.FILE;
+                    source = new StreamSource(icon.jpgDataStream, ContentType.FromType(ContentType.Type.Jpeg), false);
+                    return ObjectType.File;
                 }
             }
 
             source = null;
-            return ObjectType.ERROR;
+            return ObjectType.NotFound;
         }
 
         private static string PreapareIcon(string filePath)

@@ -99,7 +99,7 @@ namespace SystemBrowser
                             // Redirect user
                             source = new MovedPermanentlySource("/sec/index.html?sid=" + session.id);
 
-                            return ObjectType.FILE;
+                            return ObjectType.File;
                         }
                     }
                 }
@@ -109,7 +109,7 @@ namespace SystemBrowser
             }
 
             source = FileSource.Get("../pages/loginfailed.html");
-            return ObjectType.FILE;
+            return ObjectType.File;
         }
 
         public static ObjectType GetWelcomePage(string subPath, HttpRequest request, object userData, out Source source)
@@ -138,8 +138,8 @@ namespace SystemBrowser
                 page = page.Replace("<!--#SID#-->", session.id);
             }
 
-            source = new BinarySource(Encoding.ASCII.GetBytes(page), ContentType.FromType(ContentType.Type.HTML));
-            return ObjectType.FILE;
+            source = new BinarySource(Encoding.ASCII.GetBytes(page), ContentType.FromType(ContentType.Type.Html));
+            return ObjectType.File;
         }
 
         // Security validator

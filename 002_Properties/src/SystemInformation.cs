@@ -35,7 +35,7 @@ namespace SystemBrowser
             if (!((Login.User)session.GetValue("user")).systemInformationAllowed)
             {
                 source = FileSource.Get("../pages/accessnotpermitted.html");
-                return ObjectType.FILE;
+                return ObjectType.File;
             }
 
             // Query string.
@@ -137,7 +137,7 @@ namespace SystemBrowser
                 formNode.AddSubNode(HtmlObjects.SubmitButtom("Start query!"));
 
                 source = page;
-                return ObjectType.FILE;
+                return ObjectType.File;
             }
         }
     }

@@ -5,5 +5,6 @@ namespace NorvaVio.Server
         Receiving,
         Sending,
         Idle,
+        Handshake,
     }
 }

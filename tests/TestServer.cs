@@ -1,0 +1,109 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+using NorvaVio.Server;
+
+namespace SystemBrowser.Tests
+{
+    /// <summary>
+    /// Starts WelvoNix servers on free loopback ports and talks HTTP to them over real sockets.
+    /// </summary>
+    internal static class TestServer
+    {
+        /// <summary>
+        /// Repository root; the working folder is set below it, so that the program's "../pages" and "../users.xml" resolve.
+        /// </summary>
+        public static readonly string root = FindRoot();
+
+        private static string FindRoot()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "users.xml")))
+                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+            Directory.SetCurrentDirectory(Path.Combine(dir, "tests"));
+            return dir;
+        }
+
+        /// <summary>
+        /// Returns a TCP port that is free on 127.0.0.1.
+        /// </summary>
+        public static int FreePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary>
+        /// Creates a server listening on a free loopback port; sources are added by the caller.
+        /// </summary>
+        public static WelvoNix Start(out int port)
+        {
+            port = FreePort();
+            WelvoNix server = new WelvoNix(new IPEndPoint(IPAddress.Loopback, port));
+            server.Start();
+            return server;
+        }
+
+        /// <summary>
+        /// Sends the raw request text on one connection and reads the given number of responses.
+        /// </summary>
+        /// <param name="withBody">False for responses to HEAD, which announce a length but send no body.</param>
+        public static string[] Send(int port, string request, int responses = 1, bool withBody = true)
+        {
+            using (TcpClient client = new TcpClient("127.0.0.1", port))
+            {
+                client.ReceiveTimeout = 10000;
+                Stream stream = client.GetStream();
+                byte[] data = Encoding.UTF8.GetBytes(request);
+                stream.Write(data, 0, data.Length);
+
+                string[] result = new string[responses];
+                for (int i = 0; i < responses; i++)
+                    result[i] = ReadResponse(stream, withBody);
+                return result;
+            }
+        }
+
+        /// <summary>
+        /// GETs a path on its own connection and returns header and body as text.
+        /// </summary>
+        public static string Get(int port, string path, string headers = "")
+        {
+            return Send(port, "GET " + path + " HTTP/1.1\r\nHost: 127.0.0.1:" + port + "\r\n" + headers + "Connection: close\r\n\r\n")[0];
+        }
+
+        private static string ReadResponse(Stream stream, bool withBody)
+        {
+            MemoryStream buffer = new MemoryStream();
+            while (!Encoding.ASCII.GetString(buffer.ToArray()).EndsWith("\r\n\r\n"))
+            {
+                int b = stream.ReadByte();
+                if (b < 0)
+                    throw new IOException("Connection closed inside the header: " + Encoding.ASCII.GetString(buffer.ToArray()));
+                buffer.WriteByte((byte)b);
+            }
+            string header = Encoding.ASCII.GetString(buffer.ToArray());
+
+            int length = 0;
+            foreach (string line in header.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
+                if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                    length = int.Parse(line.Substring(15).Trim());
+
+            byte[] body = new byte[withBody ? length : 0];
+            for (int read = 0; read < body.Length; )
+            {
+                int n = stream.Read(body, read, body.Length - read);
+                if (n <= 0)
+                    throw new IOException("Connection closed inside the body");
+                read += n;
+            }
+            return header + Encoding.UTF8.GetString(body);
+        }
+    }
+}
