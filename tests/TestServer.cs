@@ -14,17 +14,21 @@ namespace SystemBrowser.Tests
     internal static class TestServer
     {
         /// <summary>
-        /// Repository root; the working folder is set below it, so that the program's "../pages" and "../users.xml" resolve.
+        /// Repository root.
         /// </summary>
-        public static readonly string root = FindRoot();
+        public static readonly string root;
 
-        private static string FindRoot()
+        /// <summary>
+        /// Sets the working folder below the repository root, so that the program's "../pages" and "../users.xml"
+        /// resolve, and loads the users as Program.Main does.
+        /// </summary>
+        static TestServer()
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(dir, "users.xml")))
-                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
-            Directory.SetCurrentDirectory(Path.Combine(dir, "tests"));
-            return dir;
+            root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "users.xml")))
+                root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            Directory.SetCurrentDirectory(Path.Combine(root, "tests"));
+            Login.LoadUsers("../users.xml");
         }
 
         /// <summary>
@@ -51,13 +55,35 @@ namespace SystemBrowser.Tests
         }
 
         /// <summary>
+        /// Creates a server with the program's sources on a free loopback port.
+        /// </summary>
+        public static WelvoNix StartProgram(out int port)
+        {
+            WelvoNix server = Start(out port);
+            Program.AddSources(server);
+            return server;
+        }
+
+        /// <summary>
+        /// Logs in through /dologin.html and returns the session id of the redirect, or null.
+        /// </summary>
+        public static string LogIn(int port, string username, string password)
+        {
+            string response = Get(port, "/dologin.html?username=" + username + "&password=" + password);
+            int sid = response.IndexOf("Location:/sec/index.html?sid=");
+            return sid < 0 ? null : response.Substring(sid + 29, response.IndexOf("\r\n", sid) - sid - 29);
+        }
+
+        /// <summary>
         /// Sends the raw request text on one connection and reads the given number of responses.
         /// </summary>
         /// <param name="withBody">False for responses to HEAD, which announce a length but send no body.</param>
-        public static string[] Send(int port, string request, int responses = 1, bool withBody = true)
+        /// <param name="from">Local address to connect from, 127.0.0.1 when null.</param>
+        public static string[] Send(int port, string request, int responses = 1, bool withBody = true, string from = null)
         {
-            using (TcpClient client = new TcpClient("127.0.0.1", port))
+            using (TcpClient client = new TcpClient(new IPEndPoint(IPAddress.Parse(from ?? "127.0.0.1"), 0)))
             {
+                client.Connect(IPAddress.Loopback, port);
                 client.ReceiveTimeout = 10000;
                 Stream stream = client.GetStream();
                 byte[] data = Encoding.UTF8.GetBytes(request);
