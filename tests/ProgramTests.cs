@@ -1,4 +1,8 @@
+using System.IO;
+using System.Text;
+
 using NorvaVio.Server;
+using NorvaVio.Server.Tools;
 using Xunit;
 
 namespace SystemBrowser.Tests
@@ -53,6 +57,29 @@ namespace SystemBrowser.Tests
 
                 Assert.Contains("Access not permitted", TestServer.Get(port, "/sec/diskexplorer.html?sid=" + sid));
             }
+        }
+
+        [Fact]
+        public void IconsAreJpegsOfShellIconsOrUpJpgAndUnknownIs404()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            File.WriteAllText(Path.Combine(dir, "file.icontest"), "x");
+            int port;
+            using (WelvoNix server = TestServer.StartProgram(out port))
+            {
+                string sid = TestServer.LogIn(port, "admin", "admin");
+                string icon = "/sec/geticon?sid=" + sid + "&ext=";
+                TestServer.Get(port, "/sec/diskexplorer.html?sid=" + sid + "&path=" + HttpTools.EncodeHttpString(dir, Encoding.UTF8));
+
+                string folder = TestServer.Get(port, icon + HttpTools.EncodeHttpString("folder:::" + Path.Combine(dir, "sub"), Encoding.UTF8));
+                Assert.StartsWith("HTTP/1.1 200 OK", folder);
+                Assert.Contains("Content-Type:image/jpeg", folder);
+                Assert.Contains("Content-Type:image/jpeg", TestServer.Get(port, icon + ".icontest"));
+                Assert.Contains("Content-Length:" + new FileInfo(TestServer.root + "/pages/sec/up.jpg").Length, TestServer.Get(port, icon + "up:::"));
+                Assert.StartsWith("HTTP/1.1 404", TestServer.Get(port, icon + ".unknown"));
+            }
+            Directory.Delete(dir, true);
         }
     }
 }
