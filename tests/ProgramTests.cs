@@ -1,5 +1,7 @@
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 using NorvaVio.Server;
 using NorvaVio.Server.Tools;
@@ -80,6 +82,24 @@ namespace SystemBrowser.Tests
                 Assert.StartsWith("HTTP/1.1 404", TestServer.Get(port, icon + ".unknown"));
             }
             Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void SystemInformationListsQueriedObjectsOrQueryException()
+        {
+            int port;
+            using (WelvoNix server = TestServer.StartProgram(out port))
+            {
+                string page = "/sec/sysinformation.html?sid=" + TestServer.LogIn(port, "admin", "admin");
+                int processors = File.ReadAllLines("/proc/cpuinfo").Count(l => Regex.IsMatch(l, @"^processor\s*:"));
+
+                string result = TestServer.Get(port, page + "&query=SELECT+*+FROM+Win32_Processor");
+                Assert.Equal(processors, Regex.Matches(result, @"root\\cimv2:Win32_Processor\.processor=""\d+""</b><br><div class=""spacer""><i>processor: </i>").Count);
+                Assert.Contains("Query exception: Invalid class", TestServer.Get(port, page + "&query=SELECT+*+FROM+Win32_Nothing"));
+                string empty = TestServer.Get(port, page);
+                Assert.Equal(6, Regex.Matches(empty, "&query=SELECT%20%2a%20FROM%20Win32%5f").Count);
+                Assert.Contains("<input name=\"query\"", empty);
+            }
         }
     }
 }
