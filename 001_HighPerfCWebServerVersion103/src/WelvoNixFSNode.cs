@@ -385,9 +385,10 @@ namespace NorvaVio.Server
             }
 
             //Search the specified sources
+            FSNode searchNode = mostSuitingNode;
             while (true)
             {
-                foreach (SourceEntry curSource in mostSuitingNode._sources)
+                foreach (SourceEntry curSource in searchNode._sources)
                 {
                     if (curSource.name != "*") break;
 
@@ -403,10 +404,10 @@ namespace NorvaVio.Server
                             if (!requestedUrl.EndsWith("/")) return RedirectRequestToFolder(request, requestedUrl);
 
                             //...else we look for the source named as the border value
-                            for (int i = 0; i < mostSuitingNode.defaultPageSplitted.Length; i++)
+                            for (int i = 0; i < searchNode.defaultPageSplitted.Length; i++)
                             {
-                                source = GetSource(request, requestedUrl + mostSuitingNode.defaultPageSplitted[i], ref mostSuitingNode, false,
-                                    subPath + mostSuitingNode.defaultPageSplitted[i]);
+                                source = GetSource(request, requestedUrl + searchNode.defaultPageSplitted[i], ref searchNode, false,
+                                    subPath + searchNode.defaultPageSplitted[i]);
                                 if (source != null) return source;
                             }
                             break;
@@ -414,15 +415,15 @@ namespace NorvaVio.Server
                 }
 
                 //Break if this is the filesystem's root node
-                if (mostSuitingNode._parent == null) break;
+                if (searchNode._parent == null) break;
 
                 //Set the most suiting node to the immediate parent node
-                mostSuitingNode = mostSuitingNode._parent;
-                subPath = mostSuitingNode._name + "/" + subPath;
+                subPath = searchNode._name + "/" + subPath;
+                searchNode = searchNode._parent;
 
                 //Set the node's default encoding as our preferred
                 //after going to a higher level
-                request.SetDefaultParameterEncoding(mostSuitingNode.defaultEncoding);
+                request.SetDefaultParameterEncoding(searchNode.defaultEncoding);
             }
 
             return null;
