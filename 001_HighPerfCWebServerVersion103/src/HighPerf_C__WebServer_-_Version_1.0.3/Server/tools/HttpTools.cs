@@ -63,7 +63,7 @@ namespace NorvaVio.Server.Tools
                     for (byte j = 0; j < bytes.Length; j++)
                     {
                         outputSb.Append('%');
-                        outputSb.Append(GeneralTools.DecToHex(bytes[j]));
+                        outputSb.Append(GeneralTools.DecToHex(bytes[j]).PadLeft(2, '0'));
                     }
                 }
             }

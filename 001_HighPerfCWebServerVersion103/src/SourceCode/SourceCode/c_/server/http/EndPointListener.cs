@@ -11,7 +11,12 @@ namespace NorvaVio.Server
 
         public IPEndPoint endPoint
         {
-            get { return (IPEndPoint)socket.LocalEndPoint; }
+            get
+            {
+                //Mono binds the IPv6 socket to an IPv4 end point as IPv4-mapped address: report the IPv4 one
+                IPEndPoint localEndPoint = (IPEndPoint)socket.LocalEndPoint;
+                return localEndPoint.Address.IsIPv4MappedToIPv6 ? new IPEndPoint(localEndPoint.Address.MapToIPv4(), localEndPoint.Port) : localEndPoint;
+            }
         }
 
         //Construction
@@ -56,6 +61,7 @@ namespace NorvaVio.Server
                 {
                     socket.Disconnect(false);
                 }
+                socket.Close();
                 socket = null;
             }
         }
