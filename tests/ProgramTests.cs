@@ -1,7 +1,10 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 
 using NorvaVio.Server;
 using NorvaVio.Server.Tools;
@@ -14,6 +17,38 @@ namespace SystemBrowser.Tests
     /// </summary>
     public class ProgramTests
     {
+        [Fact]
+        public void ProgramStartedAsReadmeSaysAnswersOnPort4000()
+        {
+            ProcessStartInfo start = new ProcessStartInfo("setsid", "xvfb-run -a mono SystemBrowser.exe");
+            start.WorkingDirectory = Path.Combine(TestServer.root, "bin");
+            start.UseShellExecute = false;
+            Process program = Process.Start(start);
+            try
+            {
+                string page = null;
+                for (int i = 0; i < 60 && page == null; i++)
+                    try
+                    {
+                        page = TestServer.Get(4000, "/index.html");
+                    }
+                    catch (IOException)
+                    {
+                        Thread.Sleep(500);
+                    }
+                    catch (SocketException)
+                    {
+                        Thread.Sleep(500);
+                    }
+                Assert.Contains("action=\"/dologin.html\"", page);
+            }
+            finally
+            {
+                Process.Start("kill", "-TERM -- -" + program.Id).WaitForExit();
+            }
+            Assert.True(program.WaitForExit(10000));
+        }
+
         [Fact]
         public void LoginRedirectsToWelcomePageOrAnswersLoginFailed()
         {
@@ -100,6 +135,34 @@ namespace SystemBrowser.Tests
                 Assert.Equal(6, Regex.Matches(empty, "&query=SELECT%20%2a%20FROM%20Win32%5f").Count);
                 Assert.Contains("<input name=\"query\"", empty);
             }
+        }
+
+        [Fact]
+        public void DiskExplorerListsFolderAndSendsItsFiles()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            File.WriteAllText(Path.Combine(dir, "file.txt"), "file content");
+            int port;
+            using (WelvoNix server = TestServer.StartProgram(out port))
+            {
+                string sid = TestServer.LogIn(port, "admin", "admin");
+                string explorer = "/sec/diskexplorer.html?sid=" + sid + "&path=";
+                string getfile = "/sec/getfile?sid=" + sid + "&file=";
+                System.Func<string, string> encode = path => HttpTools.EncodeHttpString(path, Encoding.UTF8);
+
+                string listing = TestServer.Get(port, explorer + encode(dir));
+                Assert.Contains("&path=" + encode(Path.GetDirectoryName(dir)) + "\"><img src=\"/sec/geticon?sid=" + sid + "&ext=up:::\" border=\"0\">..", listing);
+                Assert.Contains("&path=" + encode(Path.Combine(dir, "sub")) + "\">", listing);
+                Assert.Contains("getfile?sid=" + sid + "&file=" + encode(Path.Combine(dir, "file.txt")) + "\">", listing);
+                Assert.Contains("Directory does not exist", TestServer.Get(port, explorer + encode(dir + "/missing")));
+
+                Assert.EndsWith("\r\n\r\nfile content", TestServer.Get(port, getfile + encode(Path.Combine(dir, "file.txt"))));
+                Assert.StartsWith("HTTP/1.1 404", TestServer.Get(port, getfile + encode(Path.Combine(dir, "missing.txt"))));
+                string guest = "/sec/getfile?sid=" + TestServer.LogIn(port, "guest", "guest") + "&file=";
+                Assert.Contains("Access not permitted", TestServer.Get(port, guest + encode(Path.Combine(dir, "file.txt"))));
+            }
+            Directory.Delete(dir, true);
         }
     }
 }

@@ -77,7 +77,8 @@ namespace SystemBrowser.Tests
         /// <summary>
         /// Sends the raw request text on one connection and reads the given number of responses.
         /// </summary>
-        /// <param name="withBody">False for responses to HEAD, which announce a length but send no body.</param>
+        /// <param name="withBody">False for a response to HEAD, which announces a length but sends no body: what
+        /// follows the header is read until the server closes the connection.</param>
         /// <param name="from">Local address to connect from, 127.0.0.1 when null.</param>
         public static string[] Send(int port, string request, int responses = 1, bool withBody = true, string from = null)
         {
@@ -121,7 +122,10 @@ namespace SystemBrowser.Tests
                 if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
                     length = int.Parse(line.Substring(15).Trim());
 
-            byte[] body = new byte[withBody ? length : 0];
+            if (!withBody)
+                return header + new StreamReader(stream).ReadToEnd();
+
+            byte[] body = new byte[length];
             for (int read = 0; read < body.Length; )
             {
                 int n = stream.Read(body, read, body.Length - read);
