@@ -247,7 +247,7 @@ namespace SystemBrowser.Tests
                 info.additionalHeaders.Add("X-Test", "yes");
                 info.cookies = new LinkedList<CookieDescriptor>();
                 info.cookies.AddLast(new CookieDescriptor("k", "v"));
-                server.fileSystem.AddSource("i", new GetSourceCallback(BinarySource_Get), info);
+                server.fileSystem.AddSource("i", new GetSourceCallback(GetSourceWithInfo), info);
 
                 string response = TestServer.Get(port, "/i");
                 Assert.Contains("\r\nX-Test:yes\r\n", response);
@@ -255,7 +255,7 @@ namespace SystemBrowser.Tests
             }
         }
 
-        private static ObjectType BinarySource_Get(string subPath, HttpRequest request, object info, out Source source)
+        private static ObjectType GetSourceWithInfo(string subPath, HttpRequest request, object info, out Source source)
         {
             source = new BinarySource(Encoding.ASCII.GetBytes("data"), ContentType.FromType(ContentType.Type.Plain), (SourceInfo)info);
             return ObjectType.File;
