@@ -218,6 +218,7 @@ namespace SystemBrowser.Tests
             Directory.CreateDirectory(Path.Combine(dir, "files", "sub"));
             File.WriteAllText(Path.Combine(dir, "secret.txt"), "secret");
             File.WriteAllText(Path.Combine(dir, "files", "a.txt"), "file a");
+            File.WriteAllText(Path.Combine(dir, "files", "my file.txt"), "spaced");
             File.WriteAllText(Path.Combine(dir, "files", "a.dat"), "data");
             File.WriteAllText(Path.Combine(dir, "files", ".hidden.txt"), "hidden");
             File.WriteAllText(Path.Combine(dir, "files", "sub", "b.txt"), "file b");
@@ -229,6 +230,7 @@ namespace SystemBrowser.Tests
 
                 Assert.EndsWith("\r\n\r\nfile a", TestServer.Get(port, "/files/a.txt"));
                 Assert.EndsWith("\r\n\r\nfile b", TestServer.Get(port, "/files/sub/b.txt"));
+                Assert.EndsWith("\r\n\r\nspaced", TestServer.Get(port, "/files/my%20file.txt"));
                 Assert.StartsWith("HTTP/1.1 404", TestServer.Get(port, "/files/a.dat"));
                 Assert.StartsWith("HTTP/1.1 404", TestServer.Get(port, "/files/.hidden.txt"));
                 Assert.StartsWith("HTTP/1.1 404", TestServer.Get(port, "/files/../secret.txt"));

@@ -611,11 +611,12 @@ namespace NorvaVio.Server
                 try
                 {
                     _rawQueryString = _requestedURL.Substring(qs + 1);
-                    _requestedURL = HttpTools.DecodeHttpString(_requestedURL.Substring(0, qs), Encoding.ASCII);
-                    _requestedURL = _requestedURL.Replace('\\', '/');
+                    _requestedURL = _requestedURL.Substring(0, qs);
                 }
                 catch { }
             }
+            _requestedURL = HttpTools.DecodeHttpString(_requestedURL, Encoding.ASCII);
+            _requestedURL = _requestedURL.Replace('\\', '/');
             //Initially, restrict all backwards and backslash navigation
             if (_requestedURL.Contains("..") || _requestedURL.Contains("//"))
             {
