@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 
 using NorvaVio.Server;
+using NorvaVio.Server.Sources;
 using NorvaVio.Server.Tools;
 using Xunit;
 
@@ -93,6 +94,13 @@ namespace SystemBrowser.Tests
                 string sid = TestServer.LogIn(port, "guest", "guest");
 
                 Assert.Contains("Access not permitted", TestServer.Get(port, "/sec/diskexplorer.html?sid=" + sid));
+
+                // Served without the guard, a request without a session gets the same page
+                server.fileSystem.AddSource("diskexplorer.html", new GetSourceCallback(DiskExplorer.GetDiskExplorer), null);
+                server.fileSystem.AddSource("getfile", new GetSourceCallback(DiskExplorer.GetFile), null);
+                server.fileSystem.AddSource("sysinformation.html", new GetSourceCallback(SystemInformation.GetSystemInformation), null);
+                foreach (string page in new string[] { "/diskexplorer.html", "/getfile", "/sysinformation.html" })
+                    Assert.Contains("Access not permitted", TestServer.Get(port, page));
             }
         }
 

@@ -32,7 +32,7 @@ namespace SystemBrowser
             }
 
             // Check login and user flags
-            if (!((Login.User)userSession.GetValue("user")).diskExplorerAllowed)
+            if (userSession == null || !((Login.User)userSession.GetValue("user")).diskExplorerAllowed)
             {
                 source = FileSource.Get("../pages/accessnotpermitted.html");
                 return ObjectType.File;
@@ -202,7 +202,7 @@ namespace SystemBrowser
             }
 
             // Check login and user flags
-            if (!((Login.User)session.GetValue("user")).diskExplorerAllowed)
+            if (session == null || !((Login.User)session.GetValue("user")).diskExplorerAllowed)
             {
                 source = FileSource.Get("../pages/accessnotpermitted.html");
                 return ObjectType.File;
@@ -254,12 +254,15 @@ namespace SystemBrowser
             }
 
             // Search in preapred icons
-            foreach (PreaparedIcon icon in preaparedIcons)
+            lock (preaparedIcons)
             {
-                if (icon.extension == extensionString)
+                foreach (PreaparedIcon icon in preaparedIcons)
                 {
-                    source = new StreamSource(icon.jpgDataStream, ContentType.FromType(ContentType.Type.Jpeg), false);
-                    return ObjectType.File;
+                    if (icon.extension == extensionString)
+                    {
+                        source = new StreamSource(icon.jpgDataStream, ContentType.FromType(ContentType.Type.Jpeg), false);
+                        return ObjectType.File;
+                    }
                 }
             }
 
@@ -308,26 +311,29 @@ namespace SystemBrowser
             }
 
             // Search preapred icons
-            foreach (PreaparedIcon icon in preaparedIcons)
+            lock (preaparedIcons)
             {
-                if (icon.extension == ext)
+                foreach (PreaparedIcon icon in preaparedIcons)
                 {
-                    return ext;
+                    if (icon.extension == ext)
+                    {
+                        return ext;
+                    }
                 }
+
+                PreaparedIcon newIcon;
+                newIcon.extension = ext;
+                newIcon.jpgDataStream = GetIconDataStream(filePath, iconFlags);
+
+                if (newIcon.jpgDataStream == null)
+                {
+                    // no icon for this file type.
+                    return null;
+                }
+
+                preaparedIcons.AddLast(newIcon);
+                return ext;
             }
-
-            PreaparedIcon newIcon;
-            newIcon.extension = ext;
-            newIcon.jpgDataStream = GetIconDataStream(filePath, iconFlags);
-
-            if (newIcon.jpgDataStream == null)
-            {
-                // no icon for this file type.
-                return null;
-            }
-
-            preaparedIcons.AddLast(newIcon);
-            return ext;
         }
 
         private static MemoryStream GetIconDataStream(string filePath, uint iconFlags)
@@ -356,6 +362,10 @@ namespace SystemBrowser
 
                 bitmap.Save(jpgData, System.Drawing.Imaging.ImageFormat.Jpeg);
 
+                bitmap.Dispose();
+                icon.Dispose();
+                DestroyIcon(fileInfo.iconHandle);
+
                 return jpgData;
             }
             catch
@@ -367,6 +377,9 @@ namespace SystemBrowser
 
         [DllImport("shell32.dll")]
         private static extern IntPtr SHGetFileInfo(string path, uint fileAttributes, ref SHFILEINFO fileInfo, uint fileInfoSize, uint flags);
+
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr iconHandle);
 
         private struct PreaparedIcon
         {

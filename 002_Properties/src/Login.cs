@@ -30,7 +30,14 @@ namespace SystemBrowser
             XmlTextReader xmlReader = new XmlTextReader(usersFile);
             xmlReader.XmlResolver = null;
             XmlDocument xmlDocument = new XmlDocument();
-            xmlDocument.Load(xmlReader);
+            try
+            {
+                xmlDocument.Load(xmlReader);
+            }
+            finally
+            {
+                xmlReader.Close();
+            }
             for (XmlNode node = xmlDocument.FirstChild; node != null; node = node.NextSibling)
             {
                 if (node.Name.ToLower() == "login")
@@ -57,12 +64,11 @@ namespace SystemBrowser
                                 if (subNode.Name.ToLower() == "allowdiskexp")
                                     newUser.diskExplorerAllowed = (subNode.InnerText == "1");
                             }
+                            users.AddLast(newUser);
                         }
-                        users.AddLast(newUser);
                     }
                 }
             }
-            xmlReader.Close();
         }
 
         public static ObjectType GetDoLogin(string subPath, HttpRequest request, object userData, out Source source)

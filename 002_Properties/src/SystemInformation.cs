@@ -32,7 +32,7 @@ namespace SystemBrowser
             }
 
             // Check login and user flags
-            if (!((Login.User)session.GetValue("user")).systemInformationAllowed)
+            if (session == null || !((Login.User)session.GetValue("user")).systemInformationAllowed)
             {
                 source = FileSource.Get("../pages/accessnotpermitted.html");
                 return ObjectType.File;
