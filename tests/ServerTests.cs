@@ -30,6 +30,7 @@ namespace SystemBrowser.Tests
 
                 Assert.StartsWith("HTTP/1.1 404 Not found", response);
                 Assert.Contains("\"/nothing\" could not be found", response);
+                Assert.Contains("\"/&lt;b&gt;x\" could not be found", TestServer.Get(port, "/%3Cb%3Ex"));
             }
         }
 
@@ -41,12 +42,23 @@ namespace SystemBrowser.Tests
             {
                 server.fileSystem.AddSource("a.txt", new GetSourceCallback(FileSource.GetSource), TestServer.root + "/users.xml");
                 string request = "GET /a.txt HTTP/1.1\r\nHost: x\r\n\r\n";
+                string padded = "GET /a.txt HTTP/1.1\r\nHost: x\r\nX-Pad: ";
+                padded += new string('p', 1022 - padded.Length) + "\r\n\r\n";
 
-                string[] responses = TestServer.Send(port, request + request, 2);
+                string[] responses = TestServer.Send(port, padded + request, 2);
 
                 Assert.All(responses, r => Assert.StartsWith("HTTP/1.1 200 OK", r));
                 Assert.All(responses, r => Assert.Contains("Connection:keep-alive", r));
                 Assert.All(responses, r => Assert.EndsWith("</login>\n", r));
+
+                using (TcpClient client = new TcpClient("127.0.0.1", port))
+                {
+                    client.ReceiveTimeout = 5000;
+                    byte[] partial = Encoding.ASCII.GetBytes("GET /a.txt HTTP/1.1\r\nHo");
+                    client.GetStream().Write(partial, 0, partial.Length);
+                    client.Client.Shutdown(SocketShutdown.Send);
+                    Assert.Equal(0, client.GetStream().Read(new byte[1], 0, 1));
+                }
             }
         }
 
@@ -96,6 +108,10 @@ namespace SystemBrowser.Tests
                 Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", second.Port).Close());
                 server.AddEndPoint(second);
                 Assert.StartsWith("HTTP/1.1 404", TestServer.Get(second.Port, "/x"));
+
+                server.Stop();
+                server.Start();
+                Assert.StartsWith("HTTP/1.1 404", TestServer.Get(port, "/x"));
             }
         }
 
@@ -114,6 +130,10 @@ namespace SystemBrowser.Tests
                 Assert.Contains("Allow:GET, POST, HEAD, OPTIONS, TRACE", TestServer.Send(port, "OPTIONS * HTTP/1.1\r\nHost: x\r\n\r\n")[0]);
                 Assert.Contains("TRACE /users.xml HTTP/1.1\r\nHost: x\r\nX-Echo: 1", TestServer.Send(port, "TRACE /users.xml HTTP/1.1\r\nHost: x\r\nX-Echo: 1\r\n\r\n")[0]);
                 Assert.StartsWith("HTTP/1.1 411 Length required", TestServer.Send(port, "POST /users.xml HTTP/1.1\r\nHost: x\r\n\r\n")[0]);
+                string[] put = TestServer.Send(port, "PUT /users.xml HTTP/1.1\r\nHost: x\r\nContent-Length: 5\r\n\r\nhello"
+                    + "GET /users.xml HTTP/1.1\r\nHost: x\r\nConnection: close\r\n\r\n", 2);
+                Assert.StartsWith("HTTP/1.1 501 Not implemented", put[0]);
+                Assert.StartsWith("HTTP/1.1 200 OK", put[1]);
             }
         }
 
@@ -134,7 +154,8 @@ namespace SystemBrowser.Tests
                 server.fileSystem.AddSource("latin/p", keep, null);
                 server.fileSystem.GetNode("latin").defaultEncoding = Encoding.GetEncoding("iso-8859-1");
 
-                TestServer.Get(port, "/p?i=42&f=1.5&s=caf%C3%A9+x", "Cookie: c=cookie\r\n");
+                TestServer.Get(port, "/p?i=42&f=1.5&s=caf%C3%A9+x", "Cookie: c=cookie\r\nAccept-Charset: utf-8;q\r\n");
+                Assert.Equal("utf-8", seen.acceptedCharsets[0].entry);
                 Assert.Equal(42, ((IntParameter)seen.GetParameter("i")).value);
                 Assert.Equal(1.5f, ((FloatParameter)seen.GetParameter("f")).value);
                 Assert.Equal("café x", ((StringParameter)seen.GetParameter("s")).value);
@@ -151,6 +172,12 @@ namespace SystemBrowser.Tests
                 TestServer.Send(port, "POST /p HTTP/1.1\r\nHost: x\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: 13\r\n\r\na=1&b=x%20y&c");
                 Assert.Equal(ParameterSource.Content, seen.GetParameter("b").source);
                 Assert.Equal("x y", seen.GetParameter("b").ToString());
+
+                string big = "big=" + new string('x', 1100000);
+                TestServer.Send(port, "POST /p HTTP/1.1\r\nHost: x\r\nContent-Type: application/x-www-form-urlencoded\r\nContent-Length: "
+                    + big.Length + "\r\n\r\n" + big);
+                string temp = ((FileStream)seen.contentStream).Name;
+                Assert.True(SpinWait.SpinUntil(() => !File.Exists(temp), 5000));
 
                 string multipart = "--XYZ\r\nContent-Disposition: form-data; name=\"m\"\r\n\r\nmulti value\r\n"
                     + "--XYZ\r\nContent-Disposition: form-data; name=\"n\"\r\n\r\n7\r\n--XYZ--\r\n";
@@ -170,6 +197,18 @@ namespace SystemBrowser.Tests
             using (WelvoNix server = TestServer.Start(out port))
             {
                 server.fileSystem.AddSource("f.txt", new GetSourceCallback(FileSource.GetSource), file);
+                GetSourceCallback tagged = (string subPath, HttpRequest request, object withDate, out Source source) =>
+                {
+                    SourceInfo info = new SourceInfo();
+                    info.eTag = "v1";
+                    info.lastModified = File.GetLastWriteTime(file);
+                    HttpRequest.ResponseBodyNeed need = (bool)withDate ? request.IsResponseBodyNeeded(info.lastModified, "v1") : request.IsResponseBodyNeeded("v1");
+                    if (!HttpRequest.IsResponseBodyNeededTryGetSource(need, ContentType.FromType(ContentType.Type.Plain), 4, info, out source))
+                        source = new BinarySource(Encoding.ASCII.GetBytes("data"), ContentType.FromType(ContentType.Type.Plain), info);
+                    return ObjectType.File;
+                };
+                server.fileSystem.AddSource("tag", tagged, false);
+                server.fileSystem.AddSource("both", tagged, true);
 
                 Assert.StartsWith("HTTP/1.1 304", TestServer.Get(port, "/f.txt", "If-Modified-Since: " + HttpTools.EncodeHttpTime(File.GetLastWriteTime(file)) + "\r\n"));
                 Assert.StartsWith("HTTP/1.1 200", TestServer.Get(port, "/f.txt", "If-Modified-Since: " + HttpTools.EncodeHttpTime(new DateTime(2001, 1, 1)) + "\r\n"));
@@ -180,6 +219,17 @@ namespace SystemBrowser.Tests
                 string suffix = TestServer.Get(port, "/f.txt", "Range: bytes=-3\r\n");
                 Assert.Contains("Content-Range:bytes 7-9/10", suffix);
                 Assert.EndsWith("\r\n\r\n789", suffix);
+
+                string multi = TestServer.Send(port, "GET /f.txt HTTP/1.1\r\nHost: x\r\nRange: bytes=0-1,4-5\r\n\r\n", 1, false)[0];
+                string header = multi.Substring(0, multi.IndexOf("\r\n\r\n"));
+                Assert.DoesNotContain("Content-Length", header);
+                string boundary = Regex.Match(header, @"Content-Type:multipart/byteranges; boundary=(\S+)").Groups[1].Value;
+                Assert.Contains("Content-Range:bytes 0-1/10\r\n\r\n01\r\n--" + boundary + "\r\n", multi);
+                Assert.EndsWith("Content-Range:bytes 4-5/10\r\n\r\n45\r\n--" + boundary + "--\r\n\r\n", multi);
+
+                Assert.StartsWith("HTTP/1.1 304", TestServer.Get(port, "/tag", "If-None-Match: \"v1\"\r\n"));
+                Assert.StartsWith("HTTP/1.1 200", TestServer.Get(port, "/tag", "If-None-Match: \"v0\"\r\n"));
+                Assert.StartsWith("HTTP/1.1 304", TestServer.Get(port, "/both", "If-Modified-Since: " + HttpTools.EncodeHttpTime(File.GetLastWriteTime(file)) + "\r\n"));
             }
             File.Delete(file);
         }
@@ -257,6 +307,28 @@ namespace SystemBrowser.Tests
             }
         }
 
+        [Fact]
+        public void HtmlSourceWritesNodesWithEscapedAttributes()
+        {
+            int port;
+            using (WelvoNix server = TestServer.Start(out port))
+            {
+                GetSourceCallback form = (string subPath, HttpRequest request, object userData, out Source source) =>
+                {
+                    HtmlSource page = new HtmlSource("Form");
+                    HtmlNode input = page.body.AddSubNode(HtmlObjects.Form("get", "/form")).AddSubNode(HtmlObjects.TextInput("q", request.GetParameter("q").ToString()));
+                    input.SetAttribute("Size", "10");
+                    input.SetAttribute("Size", input.GetAttribute("Size") + "0");
+                    source = page;
+                    return ObjectType.File;
+                };
+                server.fileSystem.AddSource("form", form, null);
+
+                Assert.EndsWith("<body><form method=\"get\" action=\"/form\"><input name=\"q\" value=\"say &quot;hi&quot; &lt;b&gt;\" type=\"text\" size=\"100\"></form></body></html>",
+                    TestServer.Get(port, "/form?q=say+%22hi%22+%3Cb%3E"));
+            }
+        }
+
         private static ObjectType GetSourceWithInfo(string subPath, HttpRequest request, object info, out Source source)
         {
             source = new BinarySource(Encoding.ASCII.GetBytes("data"), ContentType.FromType(ContentType.Type.Plain), (SourceInfo)info);
@@ -275,6 +347,29 @@ namespace SystemBrowser.Tests
                 Assert.Equal(5, server.sessionManager.GetSession(session.id).GetValue("v"));
                 server.sessionManager.UnregisterSession(session.id);
                 Assert.Null(server.sessionManager.GetSession(session.id));
+
+                Exception failure = null;
+                Thread[] threads = new Thread[4];
+                for (int t = 0; t < threads.Length; t++)
+                {
+                    threads[t] = new Thread(() =>
+                    {
+                        try
+                        {
+                            for (int i = 0; i < 5000; i++)
+                                server.sessionManager.UnregisterSession(server.sessionManager.RegisterSession().id);
+                        }
+                        catch (Exception e)
+                        {
+                            failure = e;
+                        }
+                    });
+                    threads[t].Start();
+                }
+                foreach (Thread thread in threads)
+                    thread.Join();
+                Assert.Null(failure);
+                Assert.Empty(server.sessionManager);
 
                 ManualResetEvent expired = new ManualResetEvent(false);
                 server.sessionManager.RegisterSession("short").OnDispose += s => expired.Set();
@@ -321,6 +416,7 @@ namespace SystemBrowser.Tests
             Assert.Equal("application/x-xyz", ContentType.FromExtension(".xyz").GetMime());
             Assert.Equal("text/html", ContentType.FromFileName("index.html").GetMime());
             Assert.Equal("text/plain", ContentType.FromFileName("noextension").GetMime());
+            Assert.Equal("text/plain", ContentType.FromFileName("noextension.").GetMime());
             Assert.Equal("text/plain", ContentType.FromExtension("unknown").GetMime());
             Assert.True(ContentType.FromMIME("image/jpeg") == ContentType.Type.Jpeg);
             Assert.True(ContentType.FromType(ContentType.Type.Png) != ContentType.FromMIME("image/gif"));

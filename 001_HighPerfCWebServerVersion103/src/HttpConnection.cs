@@ -188,7 +188,14 @@ namespace NorvaVio.Server
                 {
                     if (_socket != null)
                     {
-                        _socket.Disconnect(false);
+                        try
+                        {
+                            _socket.Disconnect(false);
+                        }
+                        catch (SocketException)
+                        {
+                            // The peer has already reset the connection
+                        }
                         _socket.Close();
                     }
                     _socket = null;

@@ -218,17 +218,17 @@ namespace NorvaVio.Server
         /// <summary>
         /// Removes source registered under a certain callback function and with a certain user data value
         /// </summary>
-        /// <param name="callbackType">The callback function type</param>
+        /// <param name="callback">The callback function</param>
         /// <param name="userData">The user data</param>
         /// <remarks>
         /// To remove sources which have a name specified, please use RemoveSource(name)
         /// </remarks>
-        public void RemoveSource(Type callbackType, object userData)
+        public void RemoveSource(GetSourceCallback callback, object userData)
         {
             lock (_sources)
             {
                 for (LinkedListNode<SourceEntry> curSource = _sources.First; curSource != null; curSource = curSource.Next)
-                    if (curSource.Value.callback.GetType() == callbackType && curSource.Value.userData == userData)
+                    if (curSource.Value.callback == callback && curSource.Value.userData == userData)
                     {
                         _sources.Remove(curSource);
                         server.log.WriteLine("Source removed at \"" + _path + _name + "\"");

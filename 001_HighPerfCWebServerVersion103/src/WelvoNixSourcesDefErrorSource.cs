@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Text;
 
 namespace NorvaVio.Server.Sources
@@ -29,18 +30,18 @@ namespace NorvaVio.Server.Sources
                 {
                     case 403:
                         sourceData = Encoding.ASCII.GetBytes("<html><head><title>Forbidden</title></head><body>"
-                            + "<font size=\"+2\">Forbidden</font><br><br>You do not have the permission to access \"" + request.requestedURL + "\"</body></html>");
+                            + "<font size=\"+2\">Forbidden</font><br><br>You do not have the permission to access \"" + WebUtility.HtmlEncode(request.requestedURL) + "\"</body></html>");
                         break;
                     
 
                     case 404:
                         sourceData = Encoding.ASCII.GetBytes("<html><head><title>Requested object has not been found</title></head><body>"
-                            + "<font size=\"+2\">Object not found</font><br><br>\"" + request.requestedURL + "\" could not be found on \"" + request.host + "\"</body></html>");
+                            + "<font size=\"+2\">Object not found</font><br><br>\"" + WebUtility.HtmlEncode(request.requestedURL) + "\" could not be found on \"" + WebUtility.HtmlEncode(request.host) + "\"</body></html>");
                         break;
 
                     case 500:
                         sourceData = Encoding.ASCII.GetBytes("<html><head><title>Internal server error</title></head><body>"
-                            + "<font size=\"+2\">Internal server error</font><br><br>An error occured while requesting \"" + request.requestedURL + "\"</body></html>");
+                            + "<font size=\"+2\">Internal server error</font><br><br>An error occured while requesting \"" + WebUtility.HtmlEncode(request.requestedURL) + "\"</body></html>");
                         break;
                 }
 

@@ -68,7 +68,7 @@ namespace NorvaVio.Server.Sources
 
                 //Write the attributes
                 for (LinkedListNode<KeyValuePair<string, string>> curAttribute = node.attributes.First; curAttribute != null; curAttribute = curAttribute.Next)
-                    writeString += " " + curAttribute.Value.Key + "=\"" + curAttribute.Value.Value + "\"";
+                    writeString += " " + curAttribute.Value.Key + "=\"" + Tools.HttpTools.EncodeHtmlString(curAttribute.Value.Value.Replace("\"", "&quot;").Replace("<", "&lt;").Replace(">", "&gt;")) + "\"";
                 writeString += ">";
             }
 
@@ -557,7 +557,7 @@ namespace NorvaVio.Server.Sources
             {
                 LinkedListNode<KeyValuePair<string, string>> curAttribute = attributes.First;
                 for (; curAttribute != null; curAttribute = curAttribute.Next)
-                    if (curAttribute.Value.Key == name)
+                    if (curAttribute.Value.Key == name.ToLower())
                     {
                         if (value == null)
                         {
@@ -603,7 +603,7 @@ namespace NorvaVio.Server.Sources
             for (LinkedListNode<KeyValuePair<string, string>> curAttribute = attributes.First; curAttribute != null; curAttribute = curAttribute.Next)
             {
                 KeyValuePair<string, string> attr = curAttribute.Value;
-                if (attr.Key == name) return curAttribute.Value.Value;
+                if (attr.Key == name.ToLower()) return curAttribute.Value.Value;
             }
             return null;
         }

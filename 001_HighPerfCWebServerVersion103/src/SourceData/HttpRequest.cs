@@ -436,11 +436,11 @@ namespace NorvaVio.Server
                     socket = _connection.socket;
                     if (socket == null)
                         return;
-                    string header2 = Encoding.ASCII.GetString(headerReceiveBuffer, 0, rcvLength);
+                    string header2 = _httpHeader + Encoding.ASCII.GetString(headerReceiveBuffer, 0, rcvLength);
                     int endPos = header2.IndexOf("\r\n\r\n");
                     try
                     {
-                        socket.Receive(headerReceiveBuffer, endPos >= 0 ? (endPos + 4) : rcvLength, SocketFlags.None);
+                        socket.Receive(headerReceiveBuffer, endPos >= 0 ? (endPos + 4 - _httpHeader.Length) : rcvLength, SocketFlags.None);
                     }
                     catch (Exception e)
                     {
@@ -449,7 +449,7 @@ namespace NorvaVio.Server
                     }
                     if (endPos >= 0)
                     {
-                        _httpHeader += header2.Substring(0, endPos);
+                        _httpHeader = header2.Substring(0, endPos);
                         //We have received an entire HTTP header, proceed with parsing it
                         ParseHTTPHeader();
                         //Then begin receiving content, if desired
@@ -460,7 +460,7 @@ namespace NorvaVio.Server
                             else
                             {
                                 if (contentLength > maxContentInRamSize)
-                                    _contentStream = File.Create(Path.GetTempFileName());
+                                    _contentStream = new FileStream(Path.GetTempFileName(), FileMode.Create, FileAccess.ReadWrite, FileShare.None, contentReceiveBufferSize, FileOptions.DeleteOnClose);
                                 else
                                     _contentStream = new MemoryStream(contentLength);
                                 if (contentLength > 0)
@@ -470,7 +470,7 @@ namespace NorvaVio.Server
                                     rdata.receiveBuffer = new byte[contentReceiveBufferSize];
                                     try
                                     {
-                                        socket.BeginReceive(rdata.receiveBuffer, 0, contentReceiveBufferSize, SocketFlags.None, ReceiveContentCallback, rdata);
+                                        socket.BeginReceive(rdata.receiveBuffer, 0, Math.Min(contentReceiveBufferSize, rdata.bytesYetToReceive), SocketFlags.None, ReceiveContentCallback, rdata);
                                     }
                                     catch (Exception e)
                                     {
@@ -485,10 +485,14 @@ namespace NorvaVio.Server
                         ThreadPool.QueueUserWorkItem(Respond);
                         return;
                     }
-                    _httpHeader += header2;
+                    _httpHeader = header2;
                 }
                 else
-                    Thread.Sleep(100);
+                {
+                    //The client closed the connection
+                    _connection.Close();
+                    return;
+                }
                 try
                 {
                     socket.BeginReceive(headerReceiveBuffer, 0, headerReceiveBufferSize, SocketFlags.Peek, ReceiveHeaderCallback, null);
@@ -531,12 +535,16 @@ namespace NorvaVio.Server
                     rdata.bytesYetToReceive -= rcvLength;
                 }
                 else
-                    Thread.Sleep(100);
+                {
+                    //The client closed the connection
+                    _connection.Close();
+                    return;
+                }
                 if (rdata.bytesYetToReceive > 0)
                 {
                     try
                     {
-                        socket.BeginReceive(rdata.receiveBuffer, 0, contentReceiveBufferSize, SocketFlags.None, ReceiveContentCallback, rdata);
+                        socket.BeginReceive(rdata.receiveBuffer, 0, Math.Min(contentReceiveBufferSize, rdata.bytesYetToReceive), SocketFlags.None, ReceiveContentCallback, rdata);
                         return;
                     }
                     catch (Exception e)
@@ -671,7 +679,7 @@ namespace NorvaVio.Server
             else
                 _connectionType = ConnectionType.Close;
 
-            if (_method == HttpMethod.Get || _method == HttpMethod.Post || _method == HttpMethod.Head)
+            if (_method == HttpMethod.Get || _method == HttpMethod.Post || _method == HttpMethod.Head || _method == HttpMethod.Put)
             {
                 for (int i = 1; i < headerLines.Length; i++)
                 {
@@ -786,7 +794,7 @@ namespace NorvaVio.Server
                                     _matching = true;
                                     break;
                                 case "if-none-match":
-                                    _matchTag = val;
+                                    _matchTag = HttpTools.RemoveQuotes(val);
                                     _matching = false;
                                     break;
                             }
@@ -1175,7 +1183,7 @@ namespace NorvaVio.Server
                 return rspb;
             else
                 return ((_matching && (eTag != _matchTag)) ||
-                    (!_matching && (eTag == _matchTag))) ? ResponseBodyNeed.Necessary : ResponseBodyNeed.Unnecessary_TagsEqual;
+                    (!_matching && (eTag != _matchTag))) ? ResponseBodyNeed.Necessary : ResponseBodyNeed.Unnecessary_TagsEqual;
         }
         /// <summary>
         /// For cache efficiency, you can use the following method to determine whether reply body is necessary, thus avoiding expensive loading of the complete reply.
@@ -1193,8 +1201,8 @@ namespace NorvaVio.Server
             else
                 return ((_ifModified && !GeneralTools.DatesEqual(lastModificationTime, _lastModified)) ||
                     (!_ifModified && GeneralTools.DatesEqual(lastModificationTime, _lastModified)) ||
-                    (_matching && (eTag != _matchTag)) ||
-                    (!_matching && (eTag == _matchTag))) ? ResponseBodyNeed.Necessary : ResponseBodyNeed.Unnecessary_NotModified_TagsEqual;
+                    (_matching && _matchTag.Length > 0 && (eTag != _matchTag)) ||
+                    (!_matching && (eTag != _matchTag))) ? ResponseBodyNeed.Necessary : ResponseBodyNeed.Unnecessary_NotModified_TagsEqual;
         }
         /// <summary>
         /// Test body need and complete required source to send back if body is NOT needed.
@@ -1399,14 +1407,14 @@ namespace NorvaVio.Server
                     }
                     else if (statusCode >= 200 && statusCode <= 299)
                         statusCode = 204; 
-                    int replyContentLength = statusCode != 206 || multipart ? length : _requestedByteRanges[0].last - _requestedByteRanges[0].first + 1;
+                    //A multipart reply has no Content-Length: it ends when the connection closes
+                    int replyContentLength = multipart ? 0 : statusCode != 206 ? length : _requestedByteRanges[0].last - _requestedByteRanges[0].first + 1;
                     string strHeader = "HTTP/1.1 " +
                         (statusCode <= 1000 ? statusCode.ToString() : (statusCode - 1000).ToString()) +
                         " " + GetStatusCodePhrase(statusCode) +
                         "\r\nServer:" + connection.server.serverName +
                         (replyContentLength != 0 ? ("\r\nContent-Length:" + replyContentLength) : "")
-                        + "\r\nContent-Type:" + source.GetContentType().GetMime()
-                        + (multipart ? ("\r\nContent-Type:multipart/byteranges; boundary=" + contentBoundary) : "")
+                        + "\r\nContent-Type:" + (multipart ? ("multipart/byteranges; boundary=" + contentBoundary) : source.GetContentType().GetMime())
                         + additionalRangeHeader
                         + "\r\nDate:" + HttpTools.EncodeHttpTime(DateTime.Now)
                         + "\r\nLast-Modified:" + HttpTools.EncodeHttpTime(info.lastModified)
@@ -1491,7 +1499,7 @@ namespace NorvaVio.Server
                         {
                             try
                             {
-                                sendResponseData.headerBuffer = Encoding.ASCII.GetBytes("--" + contentBoundary + "--\r\n\r\n");
+                                sendResponseData.headerBuffer = Encoding.ASCII.GetBytes("\r\n--" + contentBoundary + "--\r\n\r\n");
                                 socket.BeginSend(sendResponseData.headerBuffer, 0, sendResponseData.headerBuffer.Length, SocketFlags.None, SendHeaderCallback, sendResponseData);
                                 return true;
                             }
@@ -1548,7 +1556,7 @@ namespace NorvaVio.Server
                         //If not ready to send any content yet, send out a header if we are to send multipart content only
                         try
                         {
-                            string strHeader = "--" + contentBoundary + "\r\nContent-Type:" + sendResponseData.source.GetContentType().GetMime() +
+                            string strHeader = "\r\n--" + contentBoundary + "\r\nContent-Type:" + sendResponseData.source.GetContentType().GetMime() +
                                 "\r\nContent-Range:bytes " + _requestedByteRanges[sendResponseData.curRangeId].first + "-" +
                                 _requestedByteRanges[sendResponseData.curRangeId].last + "/" + sendResponseData.source.GetLength() + "\r\n\r\n";
                             sendResponseData.headerBuffer = Encoding.ASCII.GetBytes(strHeader);
@@ -1672,6 +1680,9 @@ namespace NorvaVio.Server
                     + " " + totalBytesSent + "b (" + timeSpan + "sec) -> \"" + _userAgent + "\"", true);
             }
             catch { }
+            //Release the received content (a temporary file is deleted on closing)
+            if (_contentStream != null)
+                _contentStream.Close();
             //Close connection if necessary
             if (!_connection.socketShutDown && _connectionType == ConnectionType.Close)
                 _connection.Close();

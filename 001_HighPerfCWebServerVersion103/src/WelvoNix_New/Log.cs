@@ -37,7 +37,14 @@ namespace NorvaVio.Server
         /// </summary>
         ~Log()
         {
-            Dispose();
+            try
+            {
+                Dispose();
+            }
+            catch
+            {
+                // The log stream may have been finalized before
+            }
         }
 
         /// <summary>

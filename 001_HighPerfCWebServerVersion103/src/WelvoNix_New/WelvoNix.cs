@@ -111,6 +111,7 @@ namespace NorvaVio.Server
 
             sessionManager.Dispose();
             _log.Dispose();
+            GC.SuppressFinalize(this);
         }
 
         /// <summary>
@@ -157,6 +158,10 @@ namespace NorvaVio.Server
             lock (this)
                 if (!running)
                 {
+                    // A stopped server gets a new idle connection handler
+                    if (_idleConnectionHandler == null)
+                        _idleConnectionHandler = new ConnectionHandler();
+
                     foreach (EndPointListener e in endPoints)
                         e.Start();
 
@@ -187,6 +192,7 @@ namespace NorvaVio.Server
                     }
                     finally
                     {
+                        _idleConnectionHandler = null;
                         running = false;
                     }
         }

@@ -72,7 +72,7 @@ namespace NorvaVio.Server
         /// <returns></returns>
         public static ContentType FromExtension(string extension)
         {
-            if (extension[0] == '.')
+            if (extension.Length > 0 && extension[0] == '.')
             {
                 extension = extension.Substring(1);
             }

@@ -44,7 +44,7 @@ namespace NorvaVio.Server
             _entry = rawEntry.Substring(0, index);
             
             //Get the weight value from the raw header value but only if the syntax is valid (if: "...;q=X" where X is a float number that represents the weight
-            if (rawEntry[index + 1] == 'q' && rawEntry[index + 2] == '=')
+            if (rawEntry.Length > index + 2 && rawEntry[index + 1] == 'q' && rawEntry[index + 2] == '=')
             {
                 float.TryParse(rawEntry.Substring(index + 3), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.GetCultureInfo("en-US").NumberFormat, out _weight);
             }

@@ -89,7 +89,7 @@ namespace NorvaVio.Server
         /// Removes a source from an exposed file system node (only the first that is found may be removed)
         /// </summary>
         /// <param name="path">The path that an association is wanted to be removed</param>
-        public void RemoveSource(string path, Type callbackType, object userData)
+        public void RemoveSource(string path, GetSourceCallback callback, object userData)
         {
             FSNode targetNode = _root.GetSubNode(path);
             if (targetNode == null)
@@ -97,7 +97,7 @@ namespace NorvaVio.Server
                 return; //No more work to do here
             }
 
-            targetNode.RemoveSource(callbackType, userData);
+            targetNode.RemoveSource(callback, userData);
         }
 
         private FSNode _root;

@@ -29,7 +29,7 @@ namespace NorvaVio.Server
         internal void Dispose()
         {
             //Dispose all registered sessions
-            lock (this)
+            lock (sessionList)
             {
                 LinkedListNode<Session> node, nodeNext;
                 for (node = sessionList.First; node != null; node = nodeNext)
@@ -90,7 +90,8 @@ namespace NorvaVio.Server
         //*****************************
         public void RegisterSession(Session session)
         {
-            sessionList.AddLast(session);
+            lock (sessionList)
+                sessionList.AddLast(session);
         }
         public Session RegisterSession(string id)
         {
@@ -118,36 +119,41 @@ namespace NorvaVio.Server
         public void UnregisterSession(Session session)
         {
             session.DisposeSession();
-            sessionList.Remove(session);
+            lock (sessionList)
+                sessionList.Remove(session);
         }
         public void UnregisterSession(string id)
         {
-            for (LinkedListNode<Session> node = sessionList.First; node != null; node = node.Next)
-            {
-                if (node.Value.id == id)
+            lock (sessionList)
+                for (LinkedListNode<Session> node = sessionList.First; node != null; node = node.Next)
                 {
-                    node.Value.DisposeSession();
-                    sessionList.Remove(node);
-                    return;
+                    if (node.Value.id == id)
+                    {
+                        node.Value.DisposeSession();
+                        sessionList.Remove(node);
+                        return;
+                    }
                 }
-            }
         }
         public Session GetSession(string id, bool createIfNotExisting)
         {
-            for (LinkedListNode<Session> node = sessionList.First; node != null; node = node.Next)
+            lock (sessionList)
             {
-                if (node.Value.id == id)
+                for (LinkedListNode<Session> node = sessionList.First; node != null; node = node.Next)
                 {
-                    node.Value.lastAccess = DateTime.Now;
-                    return node.Value;
+                    if (node.Value.id == id)
+                    {
+                        node.Value.lastAccess = DateTime.Now;
+                        return node.Value;
+                    }
                 }
-            }
 
-            if (createIfNotExisting)
-            {
-                return RegisterSession(id);
+                if (createIfNotExisting)
+                {
+                    return RegisterSession(id);
+                }
+                return null;
             }
-            return null;
         }
         public Session GetSession(string id)
         {

@@ -38,17 +38,32 @@ namespace NorvaVio.Server
             try
             {
                 socket = new Socket(AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp);
-                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Debug, true);
+                socket.DualMode = true;
+                SetDebugOption();
                 socket.Bind(localEndPoint);
             }
             catch
             {
+                if (socket != null)
+                    socket.Close();
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Debug, true);
+                SetDebugOption();
                 socket.Bind(localEndPoint);
             }
             
             socket.Listen(10);
+        }
+
+        //Turns on the socket's debug option where the platform allows it (it may need privileges)
+        private void SetDebugOption()
+        {
+            try
+            {
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Debug, true);
+            }
+            catch (SocketException)
+            {
+            }
         }
 
         public void Dispose()
