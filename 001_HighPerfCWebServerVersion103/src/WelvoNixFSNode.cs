@@ -178,13 +178,16 @@ namespace NorvaVio.Server
             //Add the source
             if (name != "*")
             {
-                //Check if another source with the same name already exist. If yes, we can't
-                //add the new one
-                foreach (SourceEntry curSource in _sources)
-                    if (curSource.name == name) throw new Exception("A source named \"" + name + "\" does already exist in this node");
-                
-                //Add the new one
-                lock (_sources) _sources.AddLast(new SourceEntry(name, callback, userData));
+                lock (_sources)
+                {
+                    //Check if another source with the same name already exist. If yes, we can't
+                    //add the new one
+                    foreach (SourceEntry curSource in _sources)
+                        if (curSource.name == name) throw new Exception("A source named \"" + name + "\" does already exist in this node");
+
+                    //Add the new one
+                    _sources.AddLast(new SourceEntry(name, callback, userData));
+                }
             }
             else
                 lock (_sources) _sources.AddFirst(new SourceEntry(name, callback, userData));

@@ -894,13 +894,14 @@ namespace NorvaVio.Server
                         ContentType curContentType = ContentType.FromType(ContentType.Type.Plain);
                         Encoding curEncoding = encoding;
                         string curContentBoundary = null;
+                        byte[] buffer = new byte[headerReceiveBufferSize];//Own read buffer, as nested parts are parsed by recursion
 
                         while (true)
                         {
                             if (needRead)//Load next buffer if needed
                             {
-                                n = parameterStream.Read(headerReceiveBuffer, 0, headerReceiveBufferSize);
-                                content += Encoding.ASCII.GetString(headerReceiveBuffer, 0, n);
+                                n = parameterStream.Read(buffer, 0, headerReceiveBufferSize);
+                                content += Encoding.ASCII.GetString(buffer, 0, n);
                             }
                             else//Otherwise read more data from received buffers
                                 needRead = true;
@@ -980,23 +981,23 @@ namespace NorvaVio.Server
                                 if (curContentBuilder.entryCount == 0)
                                     contentPtrStart = contentPointer;//Remember position where current part's content starts
                                 int ctEndIndex = content.IndexOf("\r\n--" + (boundary != null ? boundary : ""));//Locate end boundary
-                                int n2 = contentPointer - (int)(_contentStream.Position - n);
+                                int n2 = contentPointer - (int)(parameterStream.Position - n);
                                 if (curContentBuilder.entryCount == 0 && n2 > 0)
                                 {
                                     if (ctEndIndex >= 0)
-                                        curContentBuilder.Append(headerReceiveBuffer, n2, Math.Min(ctEndIndex, headerReceiveBuffer.Length));
+                                        curContentBuilder.Append(buffer, n2, Math.Min(ctEndIndex, buffer.Length));
                                     else
-                                        curContentBuilder.Append(headerReceiveBuffer, n2);
+                                        curContentBuilder.Append(buffer, n2);
                                 }
                                 else if (ctEndIndex >= 0)
-                                    curContentBuilder.Append(headerReceiveBuffer, 0, Math.Max(Math.Min(n2 + ctEndIndex, headerReceiveBuffer.Length), 0));
+                                    curContentBuilder.Append(buffer, 0, Math.Max(Math.Min(n2 + ctEndIndex, buffer.Length), 0));
                                 else
-                                    curContentBuilder.Append(headerReceiveBuffer);
+                                    curContentBuilder.Append(buffer);
                                 if (ctEndIndex >= 0)
                                 {
                                     bool nestedMixture = (curContentType == ContentType.Type.Mixed);
                                     if (contentName != null && !nestedMixture)
-                                        _parameters.AddLast(HttpParameter.FromRaw(contentName, curContentBuilder.ToArray(0, contentPointer - contentPtrStart + ctEndIndex), ParameterSource.Content, encoding));
+                                        _parameters.AddLast(HttpParameter.FromRaw(contentName, curContentBuilder.ToArray(0, contentPointer - contentPtrStart + ctEndIndex), ParameterSource.Content, curEncoding));
                                     else if (nestedMixture)
                                     {
                                         MemoryStream ms = new MemoryStream(curContentBuilder.ToArray(0, contentPointer - contentPtrStart + ctEndIndex));
@@ -1533,7 +1534,7 @@ namespace NorvaVio.Server
                     {
                         sendResponseData.source.Seek(_requestedByteRanges[sendResponseData.curRangeId].first, SeekOrigin.Begin);
                         sendResponseData.contentLength = sendResponseData.source.GetLength() - _requestedByteRanges[sendResponseData.curRangeId].first;
-                        _requestedByteRanges[sendResponseData.curRangeId].last = _requestedByteRanges[sendResponseData.curRangeId].first + (int)sendResponseData.contentLength;
+                        _requestedByteRanges[sendResponseData.curRangeId].last = _requestedByteRanges[sendResponseData.curRangeId].first + (int)sendResponseData.contentLength - 1;
                     }
                     else if (_requestedByteRanges[sendResponseData.curRangeId].last >= 0)
                     {
@@ -1541,7 +1542,7 @@ namespace NorvaVio.Server
                         sendResponseData.source.Seek(pos, SeekOrigin.Begin);
                         sendResponseData.contentLength = _requestedByteRanges[sendResponseData.curRangeId].last;
                         _requestedByteRanges[sendResponseData.curRangeId].first = pos;
-                        _requestedByteRanges[sendResponseData.curRangeId].last = sendResponseData.source.GetLength();
+                        _requestedByteRanges[sendResponseData.curRangeId].last = sendResponseData.source.GetLength() - 1;
                     }
                     else
                         return false;

@@ -67,7 +67,10 @@ namespace NorvaVio.Server
             {
                 try
                 {
-                    foreach (HttpConnection con in connections)
+                    List<HttpConnection> currentConnections;
+                    lock (connections)
+                        currentConnections = new List<HttpConnection>(connections);
+                    foreach (HttpConnection con in currentConnections)
                         try
                         {
                             if (!con.handlingRequests && con.dataAvailable)
