@@ -12,7 +12,7 @@ namespace SystemBrowser
 {
     internal class DiskExplorer
     {
-        private static LinkedList<PreaparedIcon> preaparedIcons = new LinkedList<PreaparedIcon>();
+        private static LinkedList<PreparedIcon> preparedIcons = new LinkedList<PreparedIcon>();
 
         #region "Diskexplorer"
 
@@ -69,9 +69,7 @@ namespace SystemBrowser
                 try
                 {
                     string link = request.requestedURL + "?sid=" + userSession.id + "&path=" + HttpTools.EncodeHttpString(drives[i].Name, Encoding.UTF8);
-                    string icon;
-
-                    icon = PreapareIcon(drives[i].Name);
+                    string icon = PrepareIcon(drives[i].Name);
 
                     page.curNode.AddSubNode("table").SetAttribute("border", "0");
                     page.curNode.AddSubNode("tr");
@@ -146,7 +144,7 @@ namespace SystemBrowser
 
                         for (int i = 0; i < dirs.Length; i++)
                         {
-                            string icon = PreapareIcon(dirs[i]);
+                            string icon = PrepareIcon(dirs[i]);
 
                             page.curNode.AddSubNode(HtmlObjects.Link(request.requestedURL + "?sid=" + userSession.id + "&path=" + HttpTools.EncodeHttpString(dirs[i], Encoding.UTF8)));
                             page.curNode.AddSubNode(HtmlObjects.Image("/sec/geticon?sid=" + userSession.id + "&ext=" + icon, 0));
@@ -161,7 +159,7 @@ namespace SystemBrowser
 
                         for (int i = 0; i < files.Length; i++)
                         {
-                            string icon = PreapareIcon(files[i]);
+                            string icon = PrepareIcon(files[i]);
 
                             page.curNode.AddSubNode(HtmlObjects.Link("getfile?sid=" + userSession.id + "&file=" + HttpTools.EncodeHttpString(files[i], Encoding.UTF8)));
                             page.curNode.AddSubNode(HtmlObjects.Image("/sec/geticon?sid=" + userSession.id + "&ext=" + icon, 0));
@@ -253,10 +251,10 @@ namespace SystemBrowser
                 return ObjectType.File;
             }
 
-            // Search in preapred icons
-            lock (preaparedIcons)
+            // Search in prepared icons
+            lock (preparedIcons)
             {
-                foreach (PreaparedIcon icon in preaparedIcons)
+                foreach (PreparedIcon icon in preparedIcons)
                 {
                     if (icon.extension == extensionString)
                     {
@@ -270,7 +268,7 @@ namespace SystemBrowser
             return ObjectType.NotFound;
         }
 
-        private static string PreapareIcon(string filePath)
+        private static string PrepareIcon(string filePath)
         {
             string ext;
             uint iconFlags;
@@ -310,10 +308,10 @@ namespace SystemBrowser
                 }
             }
 
-            // Search preapred icons
-            lock (preaparedIcons)
+            // Search prepared icons
+            lock (preparedIcons)
             {
-                foreach (PreaparedIcon icon in preaparedIcons)
+                foreach (PreparedIcon icon in preparedIcons)
                 {
                     if (icon.extension == ext)
                     {
@@ -321,7 +319,7 @@ namespace SystemBrowser
                     }
                 }
 
-                PreaparedIcon newIcon;
+                PreparedIcon newIcon;
                 newIcon.extension = ext;
                 newIcon.jpgDataStream = GetIconDataStream(filePath, iconFlags);
 
@@ -331,7 +329,7 @@ namespace SystemBrowser
                     return null;
                 }
 
-                preaparedIcons.AddLast(newIcon);
+                preparedIcons.AddLast(newIcon);
                 return ext;
             }
         }
@@ -342,8 +340,7 @@ namespace SystemBrowser
             {
                 MemoryStream jpgData = new MemoryStream();
 
-                SHFILEINFO fileInfo;
-                fileInfo = new SHFILEINFO();
+                SHFILEINFO fileInfo = new SHFILEINFO();
 
                 SHGetFileInfo(filePath, 0, ref fileInfo, 352, iconFlags);
 
@@ -381,7 +378,7 @@ namespace SystemBrowser
         [DllImport("user32.dll")]
         private static extern bool DestroyIcon(IntPtr iconHandle);
 
-        private struct PreaparedIcon
+        private struct PreparedIcon
         {
             public string extension;
             public MemoryStream jpgDataStream;

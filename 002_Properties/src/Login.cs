@@ -45,8 +45,7 @@ namespace SystemBrowser
 
                     for (XmlNode userNode = node.FirstChild; userNode != null; userNode = userNode.NextSibling)
                     {
-                        User newUser;
-                        newUser = new User();
+                        User newUser = new User();
 
                         if (userNode.Name.ToLower() == "user")
                         {
