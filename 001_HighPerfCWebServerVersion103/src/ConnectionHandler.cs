@@ -105,7 +105,7 @@ namespace NorvaVio.Server
         {
             try
             {
-                ((HttpConnection)(connection)).Handle();
+                ((HttpConnection)connection).Handle();
             }
             catch
             {
@@ -117,7 +117,7 @@ namespace NorvaVio.Server
         {
             try
             {
-                ((HttpConnection)(connection)).Close();
+                ((HttpConnection)connection).Close();
             }
             catch
             {

@@ -316,7 +316,7 @@ namespace NorvaVio.Server
         internal FloatParameter(String name, String value, Byte[] rawValue, ParameterSource source, Encoding defaultStringEncoding)
             : base(name, rawValue, source, defaultStringEncoding)
         {
-            if (!Single.TryParse(value, NumberStyles.Float, CultureInfo.GetCultureInfo(1033), out _value))
+            if (!Single.TryParse(value, NumberStyles.Float, CultureInfo.GetCultureInfo("en-US"), out _value))
                 throw new Exception("Passed value could not be converted to float");
         }
 

@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Collections.Specialized;
-using NorvaVio.Server;
 using NorvaVio.Server.Tools;
 using NorvaVio.Server.Sources;
 
@@ -436,8 +435,8 @@ namespace NorvaVio.Server
                     socket = _connection.socket;
                     if (socket == null)
                         return;
-                    string header2 = _httpHeader + Encoding.ASCII.GetString(headerReceiveBuffer, 0, rcvLength);
-                    int endPos = header2.IndexOf("\r\n\r\n");
+                    string receivedHeader = _httpHeader + Encoding.ASCII.GetString(headerReceiveBuffer, 0, rcvLength);
+                    int endPos = receivedHeader.IndexOf("\r\n\r\n");
                     try
                     {
                         socket.Receive(headerReceiveBuffer, endPos >= 0 ? (endPos + 4 - _httpHeader.Length) : rcvLength, SocketFlags.None);
@@ -449,7 +448,7 @@ namespace NorvaVio.Server
                     }
                     if (endPos >= 0)
                     {
-                        _httpHeader = header2.Substring(0, endPos);
+                        _httpHeader = receivedHeader.Substring(0, endPos);
                         //We have received an entire HTTP header, proceed with parsing it
                         ParseHTTPHeader();
                         //Then begin receiving content, if desired
@@ -485,7 +484,7 @@ namespace NorvaVio.Server
                         ThreadPool.QueueUserWorkItem(Respond);
                         return;
                     }
-                    _httpHeader = header2;
+                    _httpHeader = receivedHeader;
                 }
                 else
                 {
@@ -576,12 +575,10 @@ namespace NorvaVio.Server
             _httpHeader = _httpHeader.TrimStart(new char[] { '\r', '\n', '\0' });
 
             //Parse header into lines
-            string[] headerLines;
-            headerLines = _httpHeader.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] headerLines = _httpHeader.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);
 
             //Split first line to get method, URL and version
-            string[] requestLine;
-            requestLine = headerLines[0].Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] requestLine = headerLines[0].Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
 
             //Parse method name
             switch (requestLine[0].ToUpper())
@@ -747,27 +744,27 @@ namespace NorvaVio.Server
                                     if (rangeEqIndex <= 0)
                                         break;
                                     string[] ranges = val.Substring(rangeEqIndex + 1).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
-                                    for (int i2 = 0; i2 < ranges.Length; i2++)
+                                    for (int j = 0; j < ranges.Length; j++)
                                     {
                                         try
                                         {
-                                            int dash = ranges[i2].IndexOf('-');
+                                            int dash = ranges[j].IndexOf('-');
                                             Range newRange = new Range();
-                                            string strFirst = ranges[i2].Substring(0, dash).Trim();
-                                            string strSecond = ranges[i2].Substring(dash + 1).Trim();
-                                            bool parsed2 = int.TryParse(strSecond, out newRange.last);
-                                            if (!parsed2 && strSecond.Length > 0)
+                                            string strFirst = ranges[j].Substring(0, dash).Trim();
+                                            string strSecond = ranges[j].Substring(dash + 1).Trim();
+                                            bool lastParsed = int.TryParse(strSecond, out newRange.last);
+                                            if (!lastParsed && strSecond.Length > 0)
                                                 continue;
                                             if (int.TryParse(strFirst, out newRange.first))
                                             {
-                                                if (!parsed2)
+                                                if (!lastParsed)
                                                     newRange.last = -1;
                                             }
                                             else
                                             {
                                                 if (strFirst.Length > 0)
                                                     continue;
-                                                if (parsed2)
+                                                if (lastParsed)
                                                     newRange.first = -1;
                                                 else
                                                     continue;
@@ -908,17 +905,17 @@ namespace NorvaVio.Server
 
                             if (!partBegin)//Locating boundary end sequence
                             {
-                                int t = 1;
-                                int y = -1;
+                                int headersEnd = 1;
+                                int lineEnd = -1;
                                 do
                                 {
-                                    t = content.IndexOf("\r\n\r\n");//Look for end of part headers
-                                    if (t < 0)
+                                    headersEnd = content.IndexOf("\r\n\r\n");//Look for end of part headers
+                                    if (headersEnd < 0)
                                         break;
-                                    y = content.IndexOf("\r\n");
-                                    if (y < 0)
+                                    lineEnd = content.IndexOf("\r\n");
+                                    if (lineEnd < 0)
                                         break;
-                                    string strHeader = content.Substring(0, y);
+                                    string strHeader = content.Substring(0, lineEnd);
                                     int colon = strHeader.IndexOf(":");
                                     if (colon >= 0)
                                     {
@@ -951,11 +948,11 @@ namespace NorvaVio.Server
                                                 break;
                                         }
                                     }
-                                    content = content.Substring(y + 2);
-                                    contentPointer += y + 2;
+                                    content = content.Substring(lineEnd + 2);
+                                    contentPointer += lineEnd + 2;
                                 }
-                                while (y != t);
-                                if (t < 0)
+                                while (lineEnd != headersEnd);
+                                if (headersEnd < 0)
                                 {
                                     //Load next buffer if we haven't reached the end of the file
                                     if (n > 0)
@@ -981,16 +978,16 @@ namespace NorvaVio.Server
                                 if (curContentBuilder.entryCount == 0)
                                     contentPtrStart = contentPointer;//Remember position where current part's content starts
                                 int ctEndIndex = content.IndexOf("\r\n--" + (boundary != null ? boundary : ""));//Locate end boundary
-                                int n2 = contentPointer - (int)(parameterStream.Position - n);
-                                if (curContentBuilder.entryCount == 0 && n2 > 0)
+                                int bufferOffset = contentPointer - (int)(parameterStream.Position - n);
+                                if (curContentBuilder.entryCount == 0 && bufferOffset > 0)
                                 {
                                     if (ctEndIndex >= 0)
-                                        curContentBuilder.Append(buffer, n2, Math.Min(ctEndIndex, buffer.Length));
+                                        curContentBuilder.Append(buffer, bufferOffset, Math.Min(ctEndIndex, buffer.Length));
                                     else
-                                        curContentBuilder.Append(buffer, n2);
+                                        curContentBuilder.Append(buffer, bufferOffset);
                                 }
                                 else if (ctEndIndex >= 0)
-                                    curContentBuilder.Append(buffer, 0, Math.Max(Math.Min(n2 + ctEndIndex, buffer.Length), 0));
+                                    curContentBuilder.Append(buffer, 0, Math.Max(Math.Min(bufferOffset + ctEndIndex, buffer.Length), 0));
                                 else
                                     curContentBuilder.Append(buffer);
                                 if (ctEndIndex >= 0)
@@ -1011,31 +1008,31 @@ namespace NorvaVio.Server
                                     curContentType = ContentType.FromType(ContentType.Type.Plain);
                                     curEncoding = encoding;
                                     curContentBoundary = null;
-                                    int endfurthest = 4 + (boundary != null ? boundary.Length : 0) + 2;
+                                    int boundaryLineLength = 4 + (boundary != null ? boundary.Length : 0) + 2;
                                     try
                                     {
-                                        if (content.Substring(ctEndIndex + endfurthest - 2, 2) == "--")//Check for "--" at end of boundary
+                                        if (content.Substring(ctEndIndex + boundaryLineLength - 2, 2) == "--")//Check for "--" at end of boundary
                                             break;//End of content, so we're done
                                     }
                                     catch { }
-                                    int leni = ctEndIndex + endfurthest;
+                                    int skipLength = ctEndIndex + boundaryLineLength;
                                     try
                                     {
-                                        content = content.Substring(leni);
+                                        content = content.Substring(skipLength);
                                     }
                                     catch
                                     {
-                                        leni -= 3;
+                                        skipLength -= 3;
                                         try
                                         {
-                                            content = content.Substring(leni);
+                                            content = content.Substring(skipLength);
                                         }
                                         catch
                                         {
-                                            leni = 0;
+                                            skipLength = 0;
                                         }
                                     }
-                                    contentPointer += leni;
+                                    contentPointer += skipLength;
                                     partBegin = false;
                                     needRead = false;
                                     continue;
@@ -1163,9 +1160,9 @@ namespace NorvaVio.Server
         /// <param name="lastModificationTime">Last modification time of resource to send.</param>
         public ResponseBodyNeed IsResponseBodyNeeded(DateTime lastModificationTime)
         {
-            ResponseBodyNeed rspb;
-            if ((int)(rspb = IsResponseBodyNeeded()) < 0)
-                return rspb;
+            ResponseBodyNeed bodyNeed;
+            if ((int)(bodyNeed = IsResponseBodyNeeded()) < 0)
+                return bodyNeed;
             else
                 return ((_ifModified && !GeneralTools.DatesEqual(lastModificationTime, _lastModified)) ||
                     (!_ifModified && GeneralTools.DatesEqual(lastModificationTime, _lastModified))) ? ResponseBodyNeed.Necessary : ResponseBodyNeed.Unnecessary_NotModified;
@@ -1179,9 +1176,9 @@ namespace NorvaVio.Server
         /// <param name="eTag">Resource's eTag identifier to use.</param>
         public ResponseBodyNeed IsResponseBodyNeeded(string eTag)
         {
-            ResponseBodyNeed rspb;
-            if ((int)(rspb = IsResponseBodyNeeded()) < 0)
-                return rspb;
+            ResponseBodyNeed bodyNeed;
+            if ((int)(bodyNeed = IsResponseBodyNeeded()) < 0)
+                return bodyNeed;
             else
                 return ((_matching && (eTag != _matchTag)) ||
                     (!_matching && (eTag != _matchTag))) ? ResponseBodyNeed.Necessary : ResponseBodyNeed.Unnecessary_TagsEqual;
@@ -1196,9 +1193,9 @@ namespace NorvaVio.Server
         /// <param name="eTag">Resource's eTag identifier to use.</param>
         public ResponseBodyNeed IsResponseBodyNeeded(DateTime lastModificationTime, string eTag)
         {
-            ResponseBodyNeed rspb;
-            if ((int)(rspb = IsResponseBodyNeeded()) < 0)
-                return rspb;
+            ResponseBodyNeed bodyNeed;
+            if ((int)(bodyNeed = IsResponseBodyNeeded()) < 0)
+                return bodyNeed;
             else
                 return ((_ifModified && !GeneralTools.DatesEqual(lastModificationTime, _lastModified)) ||
                     (!_ifModified && GeneralTools.DatesEqual(lastModificationTime, _lastModified)) ||
@@ -1328,14 +1325,14 @@ namespace NorvaVio.Server
                         source = null;
                     }
                     //Construct header
-                    byte[] header2 = Encoding.ASCII.GetBytes("HTTP/1.1 " + statusCode + " " + GetStatusCodePhrase(statusCode) + "\r\nServer:"
+                    byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 " + statusCode + " " + GetStatusCodePhrase(statusCode) + "\r\nServer:"
                         + connection.server.serverName + "\r\nContent-Length:0\r\nContent-Type:text/plain\r\n\r\n");
                     //Send header without contents
                     try
                     {
-                        socket.Send(header2);
+                        socket.Send(header);
                         _connection.lastProcessedRequestId = id;
-                        totalBytesSent += header2.Length;
+                        totalBytesSent += header.Length;
                         WriteResultToLog(true);
                     }
                     catch
@@ -1671,7 +1668,7 @@ namespace NorvaVio.Server
         {
             long timeProcessed;
             InteropTools.QueryPerformanceCounter(out timeProcessed);
-            double timeSpan = (double)(timeProcessed - timeReceived) / (double)InteropTools.performanceCounterFrequency;
+            double timeSpan = (double)(timeProcessed - timeReceived) / InteropTools.performanceCounterFrequency;
             try
             {
                 int ln = _httpHeader.IndexOf("\r\n");

@@ -602,8 +602,7 @@ namespace NorvaVio.Server.Sources
         {
             for (LinkedListNode<KeyValuePair<string, string>> curAttribute = attributes.First; curAttribute != null; curAttribute = curAttribute.Next)
             {
-                KeyValuePair<string, string> attr = curAttribute.Value;
-                if (attr.Key == name.ToLower()) return curAttribute.Value.Value;
+                if (curAttribute.Value.Key == name.ToLower()) return curAttribute.Value.Value;
             }
             return null;
         }

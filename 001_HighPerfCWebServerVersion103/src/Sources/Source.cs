@@ -20,7 +20,7 @@ namespace NorvaVio.Server.Sources
             int bytesRead = Read(ref buffer, 0, 1);
             if (bytesRead == 1)
             {
-                return (int)buffer[0];
+                return buffer[0];
             }
             else
             {

@@ -15,11 +15,11 @@ namespace NorvaVio.Server.Tools
             {
                 if (hexValue[i] >= '1' && hexValue[i] <= '9')
                 {
-                    sum += ((int)hexValue[i] - (int)'0') * (int)Math.Pow(16, hexValue.Length - i - 1);
+                    sum += (hexValue[i] - '0') * (int)Math.Pow(16, hexValue.Length - i - 1);
                 }
                 else if (hexValue[i] >= 'a' && hexValue[i] <= 'f')
                 {
-                    sum += ((int)hexValue[i] - (int)'a' + 10) * (int)Math.Pow(16, hexValue.Length - i - 1);
+                    sum += (hexValue[i] - 'a' + 10) * (int)Math.Pow(16, hexValue.Length - i - 1);
                 }
             }
             return sum;
@@ -45,11 +45,11 @@ namespace NorvaVio.Server.Tools
                 int multiplier = (int)Math.Floor(decValue / givenDigitValue);
                 if (multiplier <= 9)
                 {
-                    numStr += (char)(multiplier + (int)'0');
+                    numStr += (char)(multiplier + '0');
                 }
                 else
                 {
-                    numStr += (char)(multiplier - 10 + (int)'a');
+                    numStr += (char)(multiplier - 10 + 'a');
                 }
                 decValue -= (int)givenDigitValue * multiplier;
             }
