@@ -1180,8 +1180,7 @@ namespace NorvaVio.Server
             if ((int)(bodyNeed = IsResponseBodyNeeded()) < 0)
                 return bodyNeed;
             else
-                return ((_matching && (eTag != _matchTag)) ||
-                    (!_matching && (eTag != _matchTag))) ? ResponseBodyNeed.Necessary : ResponseBodyNeed.Unnecessary_TagsEqual;
+                return eTag != _matchTag ? ResponseBodyNeed.Necessary : ResponseBodyNeed.Unnecessary_TagsEqual;
         }
         /// <summary>
         /// For cache efficiency, you can use the following method to determine whether reply body is necessary, thus avoiding expensive loading of the complete reply.
